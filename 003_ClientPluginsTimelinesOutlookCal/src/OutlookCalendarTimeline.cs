@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using System.Data;
+using Finkit.ManicTime.Client.Main.Helpers;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Summary;
+using Finkit.ManicTime.Plugins.Timelines;
+using System;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Main.Views.Activities;
+using Finkit.ManicTime.Common.Extensions;
+using Finkit.ManicTime.Plugins.ProductivityScore;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+	public class OutlookCalendarTimeline : Timeline
+	{
+		public List<OutlookCalendar> OutlookCalendars
+		{
+			get
+			{
+				var result = GetPropertyValueOrDefault<List<OutlookCalendar>>(ResourceStrings.GetString(28359));
+
+				return result ?? (OutlookCalendars = new List<OutlookCalendar>());
+			}
+
+			set { Properties[ResourceStrings.GetString(27889)] = value; }
+		}
+
+		public bool UseCategories
+		{
+			get
+			{
+				var useCategories = GetPropertyValueOrDefault<bool?>(ResourceStrings.GetString(27810));
+
+				if (useCategories != null)
+				{
+					var result = useCategories.Value;
+					return result;
+				}
+				else
+				{
+					var useCategories2 = true;
+					UseCategories = useCategories2;
+					return useCategories2;
+				}
+			}
+			set { Properties[ResourceStrings.GetString(27770)] = value; }
+		}
+		
+		public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName):base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+		{
+		}
+	}
+}
