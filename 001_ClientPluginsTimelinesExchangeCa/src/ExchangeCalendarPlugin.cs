@@ -3,16 +3,13 @@ using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Microsoft.Extensions.DependencyInjection;
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.Plugins.Reporting;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Text;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
-using Finkit.ManicTime.Common.Logging;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.Services.Settings;
 using Finkit.ManicTime.Plugins.Groups;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar

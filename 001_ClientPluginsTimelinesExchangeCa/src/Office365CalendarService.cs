@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Main.Logic;
-using Finkit.ManicTime.Vault;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Plugins.Timelines;
 

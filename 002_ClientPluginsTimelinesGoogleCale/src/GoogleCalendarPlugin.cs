@@ -1,4 +1,3 @@
-using ClientPlugins.Activities.Combined;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;

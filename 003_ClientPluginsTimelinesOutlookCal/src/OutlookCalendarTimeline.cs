@@ -1,14 +1,9 @@
 using System.Collections.Generic;
 using System.Data;
-using Finkit.ManicTime.Client.Main.Helpers;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Plugins.Summary;
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Main.Views.Activities;
-using Finkit.ManicTime.Common.Extensions;
-using Finkit.ManicTime.Plugins.ProductivityScore;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
