@@ -1,4 +1,5 @@
 using Finkit.ManicTime.Common.Win32.COM;
+using Finkit.ManicTime.Shared.Logging;
 
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
@@ -18,6 +19,26 @@ public class MsProjectRetriever : DocumentRetreiverBase
 	}
 
 	private readonly Dictionary<string, DocumentInfo> _cachedDocuments = new();
+
+	protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+	{
+		try
+		{
+			var document = GetActiveMsProject();
+			if (document != null)
+				_cachedDocuments[application.WindowTitle ?? string.Empty] = document;
+			return document;
+		}
+		catch (Exception e) when ((e as COMException ?? e.InnerException as COMException)?.HResult == unchecked((int)RPC_E_SERVERCALL_RETRYLATER))
+		{
+			return _cachedDocuments.TryGetValue(application.WindowTitle ?? string.Empty, out var document) ? document : null;
+		}
+		catch (Exception e)
+		{
+			ApplicationLog.WriteError(e);
+			return null;
+		}
+	}
 
 	private DocumentInfo GetActiveMsProject()
 	{
