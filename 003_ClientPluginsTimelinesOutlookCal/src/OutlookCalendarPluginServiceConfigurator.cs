@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using ManicTime;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -7,6 +8,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     {
         public void ConfigureServices(IServiceCollection services)
         {
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
         }

@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 				return result ?? (OutlookCalendars = new List<OutlookCalendar>());
 			}
 
-			set { Properties[ResourceStrings.GetString(27889)] = value; }
+			set { Properties[ResourceStrings.GetString(28359)] = value; }
 		}
 
 		public bool UseCategories
@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					return useCategories2;
 				}
 			}
-			set { Properties[ResourceStrings.GetString(27770)] = value; }
+			set { Properties[ResourceStrings.GetString(27810)] = value; }
 		}
 		
 		public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName):base(timelineType, typeName, genericTypeName, getDefaultDisplayName)

@@ -230,8 +230,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (OutlookCalendarTimeline)timelineFactory.Create(nameof(OutlookCalendar), nameof(OutlookCalendar));
-                    timeline.SourceTypeName = nameof(OutlookCalendar);
+                    timeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, nameof(OutlookCalendar));
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {
