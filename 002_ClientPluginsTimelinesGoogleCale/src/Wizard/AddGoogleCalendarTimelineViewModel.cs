@@ -216,10 +216,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 if (credential == null)
                     return false;
 
-                timeline = (GoogleCalendarTimeline)timelineFactory.Create("GoogleCalender", TimelineKey);
+                timeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, TimelineKey);
                 timeline.SourceAddress = "";
                 timeline.TimelineKey = TimelineKey;
-                timeline.SourceTypeName = "GoogleCalender";
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             }
             else
             {

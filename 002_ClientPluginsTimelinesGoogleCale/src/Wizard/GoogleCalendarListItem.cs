@@ -1,6 +1,6 @@
 using System.Windows.Media;
 
-namespace ManicTime.GoogleCalendar
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
     public class GoogleCalendarListItem
     {
