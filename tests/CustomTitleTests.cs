@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.AppSettings;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using OpenMcdf;
 using Plugins.CustomTitle;
@@ -11,155 +11,130 @@ namespace Tests;
 
 public class CustomTitleTests
 {
-    private static readonly string PluginDir = CopyPart();
+    private static readonly string ContentDir = Path.Combine(Parts.DataDir, "Plugins", "Plugins.CustomTitle");
     private static readonly string ConfigHome = Parts.TempDir();
-    private static readonly string JumpListDir = Path.Combine(ConfigHome, "Microsoft", "Windows", "Recent", "AutomaticDestinations");
+    private static int probes;
 
-    private static string CopyPart()
-    {
-        var dir = Parts.TempDir();
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Plugins.CustomTitle.dll"), Path.Combine(dir, "Plugins.CustomTitle.dll"));
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(CustomTitlePlugin).Assembly.Location), "00 Common Rules.txt"), "paint\t^(.+) - Paint$\n");
-        return dir;
-    }
+    private static DocumentInfo Document(string process, int processId, string title) =>
+        Parts.Documents(process, processId, title).SingleOrDefault(d => d.DocumentType == "Custom title");
 
-    private static PluginHost Load(string dataDir, string rules = null)
+    private static void UseRules(string rules)
     {
-        if (rules != null)
+        _ = Parts.Host;
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "00 Common Rules.txt"), "paint\t^(.+) - Paint$\n");
+        var probe = "probe-" + Interlocked.Increment(ref probes);
+        File.WriteAllText(Path.Combine(ContentDir, "Window Titles.txt"), rules + $"probe\t^({probe})$\n");
+        var watch = Stopwatch.StartNew();
+        while (Document("probe", 900000 + probes, probe) == null && watch.Elapsed < TimeSpan.FromSeconds(10))
         {
-            Directory.CreateDirectory(Path.Combine(dataDir, "Plugins", "Plugins.CustomTitle"));
-            WriteRules(dataDir, rules);
+            Thread.Sleep(50);
         }
-
-        return PluginHost.Load(PluginDir, dataDir);
     }
-
-    private static void WriteRules(string dataDir, string rules) =>
-        File.WriteAllText(Path.Combine(dataDir, "Plugins", "Plugins.CustomTitle", "Window Titles.txt"), rules);
-
-    private static DocumentInfo Document(PluginHost host, string process, int processId, string title) =>
-        host.DocumentRetreivers.Select(r => r.GetDocument(new ApplicationInfo { ProcessName = process, ProcessId = processId, WindowTitle = title }))
-            .SingleOrDefault(d => d != null);
 
     private static void WriteJumpList(string name, params (string Path, DateTime LastUsed)[] entries)
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
-        Directory.CreateDirectory(JumpListDir);
-        var file = Path.Combine(JumpListDir, name + ".automaticDestinations-ms");
+        var folder = Path.Combine(ConfigHome, "Microsoft", "Windows", "Recent", "AutomaticDestinations");
+        Directory.CreateDirectory(folder);
+        var file = Path.Combine(folder, name + ".automaticDestinations-ms");
         File.Delete(file);
-        using (var root = RootStorage.Create(file))
-        using (var writer = new BinaryWriter(root.CreateStream("DestList")))
+        using var root = RootStorage.Create(file);
+        using var writer = new BinaryWriter(root.CreateStream("DestList"));
+        writer.Write(4);
+        writer.Write(entries.Length);
+        writer.Write(new byte[24]);
+        foreach (var entry in entries)
         {
-            writer.Write(4);
-            writer.Write(entries.Length);
-            writer.Write(new byte[24]);
-            foreach (var entry in entries)
-            {
-                var fixedPart = new byte[130];
-                BitConverter.TryWriteBytes(fixedPart.AsSpan(0x64), entry.LastUsed.ToFileTimeUtc());
-                BitConverter.TryWriteBytes(fixedPart.AsSpan(128), (ushort)entry.Path.Length);
-                writer.Write(fixedPart);
-                writer.Write(Encoding.Unicode.GetBytes(entry.Path));
-                writer.Write(0);
-            }
+            var fixedPart = new byte[130];
+            BitConverter.TryWriteBytes(fixedPart.AsSpan(0x64), entry.LastUsed.ToFileTimeUtc());
+            BitConverter.TryWriteBytes(fixedPart.AsSpan(128), (ushort)entry.Path.Length);
+            writer.Write(fixedPart);
+            writer.Write(Encoding.Unicode.GetBytes(entry.Path));
+            writer.Write(0);
         }
     }
 
     [Fact]
-    public void StartMovesTheOldRulesFileOrCreatesTheDefaultOne()
+    public void StartCreatesTheRulesFileOrMovesTheOldOne()
     {
+        _ = Parts.Host;
+        Assert.True(File.Exists(Path.Combine(ContentDir, "Window Titles.txt")));
+
         var dataDir = Parts.TempDir();
-        File.WriteAllText(Path.Combine(dataDir, "custom-title.ruleset.xml"), "old rules");
-        using (Load(dataDir))
-        {
-            Assert.False(File.Exists(Path.Combine(dataDir, "custom-title.ruleset.xml")));
-            Assert.Equal("old rules", File.ReadAllText(Path.Combine(dataDir, "Plugins", "Plugins.CustomTitle", "Window Titles.txt")));
-        }
+        var contentDir = Path.Combine(dataDir, "content");
+        Start(dataDir, contentDir);
+        var lines = File.ReadAllLines(Path.Combine(contentDir, "Window Titles.txt"));
+        Assert.NotEmpty(lines);
+        Assert.All(lines, l => Assert.StartsWith("#", l));
 
-        var freshDir = Parts.TempDir();
-        using (Load(freshDir))
+        File.WriteAllText(Path.Combine(dataDir, "custom-title.ruleset.xml"), "old rules");
+        Start(dataDir, contentDir);
+        Assert.False(File.Exists(Path.Combine(dataDir, "custom-title.ruleset.xml")));
+        Assert.Equal("old rules", File.ReadAllText(Path.Combine(contentDir, "Window Titles.txt")));
+
+        static void Start(string dataDir, string contentDir)
         {
-            var lines = File.ReadAllLines(Path.Combine(freshDir, "Plugins", "Plugins.CustomTitle", "Window Titles.txt"));
-            Assert.NotEmpty(lines);
-            Assert.All(lines, l => Assert.StartsWith("#", l));
+            var jumpList = new JumpListRecentFileRetriever();
+            new CustomTitlePlugin(new GlobalAppSettings(dataDir), jumpList, new CustomTitleRetreiver(dataDir, contentDir, jumpList)).Dispose();
         }
     }
 
     [Fact]
-    public void DocumentFromTheRules()
+    public void DocumentFromTheRulesReloadedOnEdit()
     {
-        using var host = Load(Parts.TempDir(),
-            "# comment\nnotepad\t^(.+) - Notepad$\t\t\t^(.+)\\.txt - Notepad$\ncalc\t^Calc: (.+)$\nword\t^(.+) - Word$\t\t\t^(.+) - Word$\t\t$1 (doc)\t[$1]\n");
+        UseRules("# comment\nnotepad\t^(.+) - Notepad$\t\t\t^(.+)\\.txt - Notepad$\ncalc\t^Calc: (.+)$\nword\t^(.+) - Word$\t\t\t^(.+) - Word$\t\t$1 (doc)\t[$1]\n");
 
-        var notepad = Document(host, "Notepad", 11, "a.txt - Notepad");
-        Assert.Equal(("a.txt", "a", "Custom title"), (notepad.DocumentGroupName, notepad.DocumentName, notepad.DocumentType));
-        var calc = Document(host, "calc", 12, "Calc: sums");
+        var notepad = Document("Notepad", 11, "a.txt - Notepad");
+        Assert.Equal(("a.txt", "a"), (notepad.DocumentGroupName, notepad.DocumentName));
+        var calc = Document("calc", 12, "Calc: sums");
         Assert.Equal(("sums", "sums"), (calc.DocumentGroupName, calc.DocumentName));
-        var word = Document(host, "word", 13, "x - Word");
+        var word = Document("word", 13, "x - Word");
         Assert.Equal(("[x]", "x (doc)"), (word.DocumentGroupName, word.DocumentName));
-        Assert.Equal("p", Document(host, "paint", 14, "p - Paint").DocumentName);
-        Assert.Null(Document(host, "notepad", 15, "Untitled"));
-        Assert.Null(Document(host, "excel", 16, "a.txt - Notepad"));
+        Assert.Equal("p", Document("paint", 14, "p - Paint").DocumentName);
+        Assert.Null(Document("notepad", 15, "Untitled"));
+        Assert.Null(Document("excel", 16, "a.txt - Notepad"));
+
+        UseRules("notepad\t^(.+)\\.txt - Notepad$\n");
+        Assert.Equal("a", Document("notepad", 17, "a.txt - Notepad").DocumentName);
     }
 
     [Fact]
     public void SameWindowAnswersFromTheCache()
     {
-        using var host = Load(Parts.TempDir(), "notepad\t^(.+) - Notepad$\n");
+        UseRules("notepad\t^(.+) - Notepad$\n");
 
-        var first = Document(host, "notepad", 21, "a.txt - Notepad");
-        Assert.Same(first, Document(host, "notepad", 21, "a.txt - Notepad"));
-        Assert.NotSame(first, Document(host, "notepad", 22, "a.txt - Notepad"));
+        var first = Document("notepad", 21, "a.txt - Notepad");
+        Assert.Same(first, Document("notepad", 21, "a.txt - Notepad"));
+        Assert.NotSame(first, Document("notepad", 22, "a.txt - Notepad"));
     }
 
     [Fact]
-    public void EditedRulesTakeEffectWithoutRestart()
+    public void JumpListPathWhileTheSettingIsOnElseTheTitleNameCachedAfterTheRetries()
     {
-        var dataDir = Parts.TempDir();
-        using var host = Load(dataDir, "notepad\t^(.+) - Notepad$\n");
-        Assert.Equal("a.txt", Document(host, "notepad", 30, "a.txt - Notepad").DocumentName);
-
-        WriteRules(dataDir, "notepad\t^(.+)\\.txt - Notepad$\n");
-        var watch = Stopwatch.StartNew();
-        var processId = 31;
-        while (Document(host, "notepad", processId++, "a.txt - Notepad").DocumentName != "a" && watch.Elapsed < TimeSpan.FromSeconds(10))
+        UseRules("notepad\t^(\\S+) - Notepad\n");
+        var now = DateTime.UtcNow;
+        var pid = Environment.ProcessId;
+        WriteJumpList("a", ("/docs/old/report.txt", now.AddMinutes(-1)), ("/docs/new/report.txt", now), ("/docs/other.txt", now.AddMinutes(1)));
+        WriteJumpList("b", ("/docs/before-start.txt", Process.GetCurrentProcess().StartTime.ToUniversalTime().AddMinutes(-1)));
+        try
         {
-            Thread.Sleep(50);
+            Assert.Equal("report.txt", Document("notepad", pid, "report.txt - Notepad").DocumentName);
+            Parts.Host.Settings.Set(Consts.IsCustomTitleEnabled, "true");
+            Assert.Equal("/docs/new/report.txt", Document("notepad", pid, "report.txt - Notepad (1)").DocumentName);
+            WriteJumpList("a", ("/docs/newer/report.txt", now.AddMinutes(2)));
+            Assert.Equal("/docs/newer/report.txt", Document("notepad", pid, "report.txt - Notepad (2)").DocumentName);
+
+            var documents = Enumerable.Range(0, 6).Select(_ => Document("notepad", pid, "before-start.txt - Notepad")).ToArray();
+            Assert.All(documents, d => Assert.Equal("before-start.txt", d.DocumentName));
+            Assert.NotSame(documents[0], documents[1]);
+            Assert.Same(documents[4], documents[5]);
+        }
+        finally
+        {
+            Parts.Host.Settings.Set(Consts.IsCustomTitleEnabled, "false");
         }
 
-        Assert.Equal("a", Document(host, "notepad", processId, "a.txt - Notepad").DocumentName);
-    }
-
-    [Fact]
-    public void JumpListGivesTheRecentPathWhileTheSettingIsOn()
-    {
-        using var host = Load(Parts.TempDir(), "notepad\t^(\\S+) - Notepad\n");
-        var now = DateTime.UtcNow;
-        WriteJumpList("a", ("/docs/old/report.txt", now.AddMinutes(-1)), ("/docs/new/report.txt", now), ("/docs/other.txt", now.AddMinutes(1)));
-        var pid = Environment.ProcessId;
-
-        Assert.Equal("report.txt", Document(host, "notepad", pid, "report.txt - Notepad").DocumentName);
-        host.Settings.Set(Consts.IsCustomTitleEnabled, "true");
-        Assert.Equal("/docs/new/report.txt", Document(host, "notepad", pid, "report.txt - Notepad (1)").DocumentName);
-
-        WriteJumpList("a", ("/docs/newer/report.txt", now.AddMinutes(2)));
-        Assert.Equal("/docs/newer/report.txt", Document(host, "notepad", pid, "report.txt - Notepad (2)").DocumentName);
-
-        host.Settings.Set(Consts.IsCustomTitleEnabled, "false");
-        Assert.Equal("report.txt", Document(host, "notepad", pid, "report.txt - Notepad (3)").DocumentName);
-    }
-
-    [Fact]
-    public void WithoutAJumpListEntrySinceProcessStartTheTitleNameIsCachedAfterTheRetries()
-    {
-        using var host = Load(Parts.TempDir(), "notepad\t^(.+) - Notepad$\n");
-        WriteJumpList("b", ("/docs/before-start.txt", Process.GetCurrentProcess().StartTime.ToUniversalTime().AddMinutes(-1)));
-        host.Settings.Set(Consts.IsCustomTitleEnabled, "true");
-
-        var documents = Enumerable.Range(0, 6).Select(_ => Document(host, "notepad", Environment.ProcessId, "before-start.txt - Notepad")).ToArray();
-        Assert.All(documents, d => Assert.Equal("before-start.txt", d.DocumentName));
-        Assert.NotSame(documents[0], documents[1]);
-        Assert.Same(documents[4], documents[5]);
+        Assert.Equal("report.txt", Document("notepad", pid, "report.txt - Notepad (3)").DocumentName);
     }
 
     [Fact]
