@@ -98,7 +98,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     #region De kalender ophalen
                     List<Activity> calendar;
                     var authScopes = Office365Authentication.Instance.GetMSGraphAuthenticationScopes();
-                    if (_credentials.Username != null)
+                    if (_credentials.Email != null)
                     {
                         calendar = _office365CalendarService.GetEvents(_credentials.GetToken(authScopes).Result,
                                         timeline.Name + timeline.Guid, fromTime, toTime)

@@ -12,6 +12,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public Office365Authentication(Office365Credentials globalCredentials)
         {
             this.globalCredentials = globalCredentials;
+            Instance = this;
+        }
+
+        public static Office365Authentication Instance { get; private set; }
+
+        private IAccount account;
+
+        public string GetUserGUIDAndMail()
+        {
+            return account == null ? "" : account.HomeAccountId.ObjectId + "/" + account.Username;
+        }
+
+        public string[] GetMSGraphAuthenticationScopes()
+        {
+            return AuthenticationConstants.GraphScopes;
         }
 
         private readonly Office365Credentials globalCredentials;
@@ -60,6 +75,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             AuthenticationResult result = await app.AcquireTokenInteractive(AuthenticationConstants.GraphScopes.AsEnumerable()).ExecuteAsync(cancellationToken);
             globalCredentials.SetGlobalCredentials(result, serializedTokenCache, msalv3Format);
+            account = result.Account;
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -82,6 +98,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 app.UserTokenCache.SetAfterAccess(AfterAccessNotification);
                 AuthenticationResult result = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes.AsEnumerable(), accounts.FirstOrDefault()).ExecuteAsync();
                 globalCredentials.SetGlobalCredentials(result, serializedTokenCache, msalv3Format);
+                account = result.Account;
             }
             catch (MsalUiRequiredException)
             {

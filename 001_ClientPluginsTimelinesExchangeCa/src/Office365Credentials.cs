@@ -39,6 +39,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             this.SerializedTokenCacheFormat = serializedTokenCacheFormat;
         }
 
+        public Task<string> GetToken(string[] scopes)
+        {
+            return Task.FromResult(this.AccessToken);
+        }
+
         public void SetGlobalCredentialsFromTimelineOptions(ExchangeCalendarTimeline timeline)
         {
             try

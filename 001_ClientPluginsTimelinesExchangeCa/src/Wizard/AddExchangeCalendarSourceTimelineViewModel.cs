@@ -3,14 +3,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 
@@ -292,8 +292,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 			ExchangeCalendarTimeline timeline;
 			if (State.EditedTimeline == null)
 			{
-				timeline = ( ExchangeCalendarTimeline )timelineFactory.Create( "ExchangeCalendarConfiguration", "ExchangeCalendarConfiguration" );
-				timeline.SourceTypeName = "ExchangeCalendarConfiguration";
+				timeline = ( ExchangeCalendarTimeline )timelineFactory.Create( ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName );
+				timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 			}
 			else
 			{
@@ -340,7 +340,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 		}
 	}
 
-	public override Oblatix.ManicTime.Client.Views.WizardModel<TimelineEditorWizardState> GetNextPage()
+	public override Finkit.ManicTime.Client.Views.WizardModel<TimelineEditorWizardState> GetNextPage()
 	{
 		return null;
 	}
