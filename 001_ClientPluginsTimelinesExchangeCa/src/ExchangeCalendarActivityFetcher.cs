@@ -336,7 +336,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         #region GroupHelper
 
-        Group GetParentGroup(Group group, string parentname = null, string childname = null, string subname = null)
+        internal static Group GetParentGroup(Group group, string parentname = null, string childname = null, string subname = null)
         {
             group.Name = parentname ?? "UserGroup";
             group.ColorArgb = Parser.DefaultColor.ToArgb() & 0xffffff;

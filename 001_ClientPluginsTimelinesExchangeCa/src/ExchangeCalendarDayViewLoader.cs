@@ -347,6 +347,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 onLoadComplete(result, null);
             });
         }
+
+        Group GetParentGroup(Group group, string parentname = null) => ExchangeCalendarActivityFetcher.GetParentGroup(group, parentname);
     }
 
 }

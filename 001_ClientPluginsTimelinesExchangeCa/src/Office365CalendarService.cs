@@ -12,6 +12,7 @@ using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Activities;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -85,6 +86,26 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             var calendars = await GetCalendars(null).ConfigureAwait(false);
             return calendars.Select(a => new Office365CalendarViewModelItem() { Id = a.Id, Name = a.Name, IsChecked = false, CalendarColor = ClientColorHelper.FromArgb(a.Color.IsNullOrEmpty() ? Office365DefaultCalendarColor.Get() : ColorHelper.ToArgb(a.Color)) }).ToArray();
+        }
+        public IEnumerable<Activity> GetEvents(string accessToken, string calendarKey, DateTimeOffset start, DateTimeOffset end, bool extended = false)
+        {
+            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(dataAccessApi.GetCalendarTimeZoneSetting(accessToken).Result.TimeZone);
+            var activities = new List<Activity>();
+            foreach (var calendar in dataAccessApi.GetCalendars(accessToken).Result)
+            {
+                foreach (var item in dataAccessApi.GetCalendarItemsForCalendar(accessToken, calendar.Id, start.LocalDateTime, end.LocalDateTime).ToArrayAsync().Result)
+                {
+                    var times = CalendarItemService.GetTimes(item, timeZone, start.LocalDateTime, end.LocalDateTime);
+                    if (times == null)
+                    {
+                        continue;
+                    }
+                    var activity = new Activity { Name = item.Subject, Query = item.Subject + "$", StartTime = times.StartTime, EndTime = times.EndTime, BodyText = extended ? item.BodyPreview : null, Guid = item.Id };
+                    activity.Projects.Add(new ActivityProject { Description = item.CalendarId });
+                    activities.Add(activity);
+                }
+            }
+            return activities;
         }
         public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {

@@ -9,6 +9,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
     public class ExchangeCalendarService
     {
+        public const string ExchangeCalendarCalendarGroupName = "Exchange calendar";
+
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
             var uri = new Uri("https://pool-hr.welritor.ba/EWS/Exchange.asmx");

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Drawing;
 
-namespace ManicTime.Office365Calendar
+namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public class Office365CalendarViewModelItem : INotifyPropertyChanged
     {
