@@ -88,7 +88,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             #region De kalender ophalen
             List<Activity> calendar;
             var authScopes = Office365Authentication.Instance.GetMSGraphAuthenticationScopes();
-            if (_credentials.Username != null)
+            if (_credentials.Email != null)
             {
                 calendar = _office365CalendarService.GetEvents(_credentials.GetToken(authScopes).Result,
                                 timeline.Name + timeline.Guid, startTime, endTime, extended)
@@ -336,7 +336,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         #region GroupHelper
 
-        Group GetParentGroup(Group group, string parentname = null, string childname = null, string subname = null)
+        internal static Group GetParentGroup(Group group, string parentname = null, string childname = null, string subname = null)
         {
             group.Name = parentname ?? "UserGroup";
             group.ColorArgb = Parser.DefaultColor.ToArgb() & 0xffffff;

@@ -292,8 +292,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 			ExchangeCalendarTimeline timeline;
 			if (State.EditedTimeline == null)
 			{
-				timeline = ( ExchangeCalendarTimeline )timelineFactory.Create( "ExchangeCalendarConfiguration", "ExchangeCalendarConfiguration" );
-				timeline.SourceTypeName = "ExchangeCalendarConfiguration";
+				timeline = ( ExchangeCalendarTimeline )timelineFactory.Create( ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName );
+				timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 			}
 			else
 			{
