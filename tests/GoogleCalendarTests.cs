@@ -75,6 +75,12 @@ public class GoogleCalendarTests
             "03 09:00-03 09:30 Standup @ Room 1 [Work FF9FE1E7]",
         }, activities.Select(Line));
         Assert.Equal("Standup @ Room 1" + Environment.NewLine + "Daily", activities.Last().DetailsDescription);
+        Assert.Equal(new[]
+        {
+            "03 13:00-03 15:00 Review [Work FF9FE1E7]",
+            "03 09:00-03 09:30 Standup @ Room 1 [Work FF9FE1E7]",
+            "28 16:00-28 17:00 Month close [Work FF9FE1E7]",
+        }, Parts.Host.Registry.ActivityFetchers[Type].Enumerate(Timeline("work@example.com"), 20250228, 20250303, null, DefaultNodeBehavior.Collapsed).Select(Line));
     }
 
     [Fact]

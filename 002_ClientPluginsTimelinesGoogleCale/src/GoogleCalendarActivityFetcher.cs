@@ -58,7 +58,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     yield return activity;
                 }
 
-                start--;
+                start = int.Parse(WindowsDayStartShiftHelper.AsStartDateTime(start, TimeSpan.Zero).AddDays(-1).ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
             }
         }
     }

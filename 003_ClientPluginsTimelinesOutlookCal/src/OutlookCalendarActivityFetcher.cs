@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     yield return activity;
                 }
 
-                date--;
+                date = int.Parse(date.AsStartDateTime(System.TimeSpan.Zero).AddDays(-1).ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
             }
         }
     }
