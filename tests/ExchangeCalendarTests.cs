@@ -87,6 +87,14 @@ public class ExchangeCalendarTests
     }
 
     [Fact]
+    public void ExpiredCredentialsLoadedFromTimelineAnswerTokenFromStoredCache()
+    {
+        var credentials = Get<Office365Credentials>();
+        credentials.SetGlobalCredentialsFromTimelineOptions(Timeline());
+        Assert.Equal("graph-token-001", credentials.GetToken(null).Result);
+    }
+
+    [Fact]
     public void ImporterTurnsSelectedCalendarsItemsIntoDayActivities()
     {
         Assert.Equal(new[]

@@ -5,20 +5,34 @@ namespace Tests;
 
 public class MsProjectTests
 {
-    private static DocumentInfo Document(string processName) =>
-        Assert.Single(Parts.Host.DocumentRetreivers, r => r.GetType().Name == "MsProjectRetriever")
-            .GetDocument(new ApplicationInfo { ProcessName = processName, ProcessId = 4242, WindowTitle = "Plan.mpp - Project" });
+    private static (DocumentInfo Document, string Log) Document(string processName)
+    {
+        var log = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(log);
+        try
+        {
+            return (Assert.Single(Parts.Host.DocumentRetreivers, r => r.GetType().Name == "MsProjectRetriever")
+                .GetDocument(new ApplicationInfo { ProcessName = processName, ProcessId = 4242, WindowTitle = "Plan.mpp - Project" }), log.ToString());
+        }
+        finally
+        {
+            Console.SetError(stderr);
+        }
+    }
 
     [Fact]
     public void ProjectThatCannotBeReachedAnswersNothingWithoutThrowing()
     {
-        Assert.Null(Document("WINPROJ"));
-        Assert.Null(Document("winproj"));
+        var (document, log) = Document("WINPROJ");
+        Assert.Null(document);
+        Assert.Contains("MSProject.Application", log);
+        Assert.Null(Document("winproj").Document);
     }
 
     [Fact]
     public void OtherProcessAnswersNothing()
     {
-        Assert.Null(Document("notepad"));
+        Assert.Equal((null, ""), Document("notepad"));
     }
 }

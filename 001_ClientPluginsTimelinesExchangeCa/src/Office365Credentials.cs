@@ -39,9 +39,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             this.SerializedTokenCacheFormat = serializedTokenCacheFormat;
         }
 
-        public Task<string> GetToken(string[] scopes)
+        public async Task<string> GetToken(string[] scopes)
         {
-            return Task.FromResult(this.AccessToken);
+            if (this.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(5)))
+            {
+                await Office365Authentication.Instance.RefreshTokenSilentlyAsync(false, CancellationToken.None).ConfigureAwait(false);
+            }
+            return this.AccessToken;
         }
 
         public void SetGlobalCredentialsFromTimelineOptions(ExchangeCalendarTimeline timeline)
