@@ -7,18 +7,10 @@ public class MsProjectTests
 {
     private static (DocumentInfo Document, string Log) Document(string processName)
     {
-        var log = new StringWriter();
-        var stderr = Console.Error;
-        Console.SetError(log);
-        try
-        {
-            return (Assert.Single(Parts.Host.DocumentRetreivers, r => r.GetType().Name == "MsProjectRetriever")
-                .GetDocument(new ApplicationInfo { ProcessName = processName, ProcessId = 4242, WindowTitle = "Plan.mpp - Project" }), log.ToString());
-        }
-        finally
-        {
-            Console.SetError(stderr);
-        }
+        DocumentInfo document = null;
+        var log = Parts.Log(() => document = Assert.Single(Parts.Host.DocumentRetreivers, r => r.GetType().Name == "MsProjectRetriever")
+            .GetDocument(new ApplicationInfo { ProcessName = processName, ProcessId = 4242, WindowTitle = "Plan.mpp - Project" }));
+        return (document, log);
     }
 
     [Fact]

@@ -71,20 +71,10 @@ public class OutlookCalendarTests
         wizard.State = new TimelineEditorWizardState();
         MessageButtons? closed = null;
         wizard.CloseRequested += b => closed = b;
-        var log = new StringWriter();
-        var stderr = Console.Error;
-        Console.SetError(log);
-        try
-        {
-            wizard.OnViewLoaded(false);
-        }
-        finally
-        {
-            Console.SetError(stderr);
-        }
+        var log = Parts.Log(() => wizard.OnViewLoaded(false));
 
         Assert.Equal(MessageButtons.Cancel, closed);
-        Assert.Contains(nameof(InvalidOperationException), log.ToString());
+        Assert.Contains(nameof(InvalidOperationException), log);
         Assert.Null(wizard.OutlookCalendars);
     }
 

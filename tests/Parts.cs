@@ -24,6 +24,25 @@ public static class Parts
         return dir;
     }
 
+    /// <summary>
+    /// Runs the action with standard error, where the host stand-in logs, captured; answers what was logged.
+    /// </summary>
+    public static string Log(Action action)
+    {
+        var log = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(log);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetError(stderr);
+        }
+        return log.ToString();
+    }
+
     public static DocumentInfo[] Documents(string processName, int processId, string title, int? version = null) =>
         Host.DocumentRetreivers
             .Select(r => r.GetDocument(new ApplicationInfo { ProcessName = processName, ProcessId = processId, WindowTitle = title, ProductMajorPart = version }))
