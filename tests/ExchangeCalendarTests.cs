@@ -17,7 +17,7 @@ namespace Tests;
 public class ExchangeCalendarTests
 {
     private const string Type = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
-    private const string Query = "U/ampm=AM/kindclub=K/ampm=PM123456789R|.*$";
+    private const string Query = "U/ampm=AM/kindclub=K/ampm=PMR|.*$";
     private static readonly string DataDir = Path.Combine(AppContext.BaseDirectory, "../../../Data/001");
     private static readonly GraphCalendarServer Graph = new GraphCalendarServer(0, Path.Combine(DataDir, "graph.json")).Start();
 
@@ -56,7 +56,10 @@ public class ExchangeCalendarTests
         "Exch/UserGroup UserGroup 12 08:00-12 12:00 True /kindclub=K",
         "Exch/UserGroup UserGroup 12 08:00-12 12:00 True U/ampm=AM/user=",
         "Exch/UserGroup UserGroup 12 13:00-12 17:00 True /kindclub=K/ampm=PM/user=",
+        "Exch/UserGroup UserGroup 12 14:00-12 15:00 True R|.*/ampm=PM/user=",
     };
+
+    private static readonly string[] MorningWithoutAbsence = { "Exch/UserGroup UserGroup 13 09:00-13 10:00 True U/ampm=AM/user=" };
 
     private static string[] Entries(IEnumerable<Activity> activities) =>
         Show(activities).Select(s => Regex.Replace(s, "/user=[^/]*/matched=True", "/user=")).Order(StringComparer.Ordinal).ToArray();
@@ -122,13 +125,35 @@ public class ExchangeCalendarTests
         Assert.Equal(new[] { "Work FF3366CC False", "Home FFCC3300 True", "Absence FF00AA00 False" }, wizard.CalendarList.Select(c => $"{c.Name} {c.CalendarColor.ToArgb():X8} {c.IsChecked}"));
     }
 
+    private static (Activity[] Activities, Exception Error) DayView(ExchangeCalendarTimeline timeline, int day)
+    {
+        var done = new TaskCompletionSource<(Activity[], Exception)>();
+        Parts.Host.Registry.DayViewLoaders[Type].BeginLoad(new() { [timeline] = 0L }, new DateTime(2025, 3, day), new DateTime(2025, 3, day + 1), (r, e) => done.TrySetResult((r[timeline]?.Activities, e)));
+        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
+        return done.Task.Result;
+    }
+
     [Fact]
     public void DayViewAnswersMergedEntriesOfCalendarEvents()
     {
         var timeline = SignIn(Timeline());
-        var done = new TaskCompletionSource<DayViewLoadResult>();
-        Parts.Host.Registry.DayViewLoaders[Type].BeginLoad(new() { [timeline] = 0L }, new DateTime(2025, 3, 12), new DateTime(2025, 3, 13), (r, e) => done.SetResult(r[timeline]));
-        Assert.Equal(Merged, Entries(done.Task.Result.Activities));
+        Assert.Equal(Merged, Entries(DayView(timeline, 12).Activities));
+        Assert.Equal(MorningWithoutAbsence, Entries(DayView(timeline, 13).Activities));
+    }
+
+    [Fact]
+    public void DayViewOfAQueryWithoutMarkersAnswersNothingAndOfABrokenQueryItsError()
+    {
+        var timeline = Timeline();
+        timeline.Query = "null";
+        var (activities, error) = DayView(timeline, 12);
+        Assert.Null(error);
+        Assert.Empty(activities);
+
+        timeline.Query = "U/ampm=AM";
+        (activities, error) = DayView(timeline, 12);
+        Assert.IsType<ArgumentOutOfRangeException>(error);
+        Assert.Null(activities);
     }
 
     [Fact]
@@ -136,6 +161,7 @@ public class ExchangeCalendarTests
     {
         var timeline = SignIn(Timeline());
         Assert.Equal(Merged, Entries(Parts.Host.Registry.ActivityFetchers[Type].Enumerate(timeline, 20250311, 20250312, Query, DefaultNodeBehavior.Collapsed)));
+        Assert.Equal(MorningWithoutAbsence, Entries(Parts.Host.Registry.ActivityFetchers[Type].Enumerate(timeline, 20250313, 20250313, Query, DefaultNodeBehavior.Collapsed)));
     }
 
     [Fact]

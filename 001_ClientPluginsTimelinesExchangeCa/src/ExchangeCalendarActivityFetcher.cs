@@ -59,7 +59,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 tStaffNumber = "NOT IMPLEMENTED";
             }
-            var qPmUser = qPm.Substring(tUser.Length + amPattern.Length);
+            var qPmUser = qPm;
             if (origKindclubPattern.Length < qPmUser.Length)
             {
                 if (qPmUser.Substring(0, origKindclubPattern.Length) == origKindclubPattern)
@@ -67,7 +67,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     qPmUser = qPmUser.Replace(origKindclubPattern, kindclubPattern);
                 }
             }
-            var qPmUserRest = qPmUser.Substring(tPmUser.Length + pmPattern.Length);
+            var qPmUserRest = qPmUser.Substring(qPmUser.IndexOf(pmPattern, StringComparison.Ordinal) + pmPattern.Length);
             if (origKindclubPattern.Length < qPmUserRest.Length)
             {
                 if (qPmUserRest.Substring(0, origKindclubPattern.Length) == origKindclubPattern)
@@ -267,8 +267,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             #endregion
 
             #region Toevoegen Verlof op Kalenderstatus
+            tempList.RemoveAll(x => x.CalendarId.Count == 0);
             var activityVerlofType = tempList
-                .RemoveAll(x => !x.CalendarId.Contains(absPattern));
+                .Find(x => x.CalendarId.Contains(absPattern));
 
             if (activityVerlofType != null && tCalendarAM.Count > 0)
             {
@@ -327,8 +328,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 if (((Activity)activity).BodyText?.Length >= 3000)
                     ((Activity)activity).BodyText = ((Activity)activity).BodyText?[..2999];
-                else
-                    activity.Guid = Guid.NewGuid().ToString();
+                activity.Guid = Guid.NewGuid().ToString();
 
                 yield return activity;
             }

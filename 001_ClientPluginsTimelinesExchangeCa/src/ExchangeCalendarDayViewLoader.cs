@@ -40,311 +40,323 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                var result = new Dictionary<Timeline, DayViewLoadResult>();
-
-                const string amPattern = "/ampm=AM";
-                const string pmPattern = "/ampm=PM";
-                const string origKindclubPattern = "/kindclub=";
-                const string kindclubPattern = "/kindclub=RBN_";
-
-                foreach (var timelineWithTimestamp in timelinesWithTimestamps)
+                try
                 {
-                    var timeline = timelineWithTimestamp.Key;
-                    var fromTime = new DateTimeOffset(fromLocalTime, TimeSpan.Zero);
-                    var toTime = new DateTimeOffset(toLocalTime, TimeSpan.Zero);
+                    var result = new Dictionary<Timeline, DayViewLoadResult>();
 
-                    Group MakeGroup() => this.timelineEntityFactory.Create<Group>(timeline);
-                    Activity MakeActivity() => this.timelineEntityFactory.Create<Activity>(timeline);
+                    const string amPattern = "/ampm=AM";
+                    const string pmPattern = "/ampm=PM";
+                    const string origKindclubPattern = "/kindclub=";
+                    const string kindclubPattern = "/kindclub=RBN_";
 
-                    var query = timeline.Query;
-                    var tUser = query[..query.IndexOf(amPattern, StringComparison.Ordinal)];
-                    var qPm = query[(tUser.Length + amPattern.Length)..];
-                    var tPmUser = qPm[..qPm.IndexOf(pmPattern, StringComparison.Ordinal)];
-                    string tStaffNumber;
-                    if (_globalAppSettings.ExternalModules.SSO.AutomaticAppLoginEnabled == true)
+                    foreach (var timelineWithTimestamp in timelinesWithTimestamps)
                     {
-                        var userGuMail = Office365Authentication.Instance.GetUserGUIDAndMail();
+                        var timeline = timelineWithTimestamp.Key;
+                        var fromTime = new DateTimeOffset(fromLocalTime, TimeSpan.Zero);
+                        var toTime = new DateTimeOffset(toLocalTime, TimeSpan.Zero);
 
-                        tStaffNumber = userGuMail.IndexOf("/", StringComparison.Ordinal) > 0
-                            ? userGuMail[..userGuMail.IndexOf("/", StringComparison.Ordinal)]
-                            : "";
-                    }
-                    else
-                    {
-                        tStaffNumber = "NOT IMPLEMENTED";
-                    }
-                    var qPmUser = qPm[(tUser.Length + amPattern.Length)..];
-                    if (origKindclubPattern.Length < qPmUser.Length)
-                    {
-                        if (qPmUser[..origKindclubPattern.Length] == origKindclubPattern)
+                        Group MakeGroup() => this.timelineEntityFactory.Create<Group>(timeline);
+                        Activity MakeActivity() => this.timelineEntityFactory.Create<Activity>(timeline);
+
+                        var query = timeline.Query;
+                        if (query == null || !query.Contains(amPattern))
                         {
-                            qPmUser = qPmUser.Replace(origKindclubPattern, kindclubPattern);
+                            result.Add(timeline, new DayViewLoadResult(new Activity[0], new Folder[0], null));
+                            continue;
                         }
-                    }
-                    var qPmUserRest = qPmUser[(tPmUser.Length + pmPattern.Length)..];
-                    if (origKindclubPattern.Length < qPmUserRest.Length)
-                    {
-                        if (qPmUserRest[..origKindclubPattern.Length] == origKindclubPattern)
+                        var tUser = query[..query.IndexOf(amPattern, StringComparison.Ordinal)];
+                        var qPm = query[(tUser.Length + amPattern.Length)..];
+                        var tPmUser = qPm[..qPm.IndexOf(pmPattern, StringComparison.Ordinal)];
+                        string tStaffNumber;
+                        if (_globalAppSettings.ExternalModules.SSO.AutomaticAppLoginEnabled == true)
                         {
-                            qPmUserRest = qPmUserRest.Replace(origKindclubPattern, kindclubPattern);
-                        }
-                        qPmUser = qPmUser[..(qPmUser.IndexOf(pmPattern, StringComparison.Ordinal) + pmPattern.Length)]
-                            + qPmUserRest;
-                    }
-                    var tPmUserRest = qPmUserRest[..qPmUserRest.IndexOf("$", StringComparison.Ordinal)];
+                            var userGuMail = Office365Authentication.Instance.GetUserGUIDAndMail();
 
-                    var tKindclub = tPmUser[..tPmUser.IndexOf("/kindclub=", StringComparison.Ordinal)];
-
-                    #region De kalender ophalen
-                    List<Activity> calendar;
-                    var authScopes = Office365Authentication.Instance.GetMSGraphAuthenticationScopes();
-                    if (_credentials.Email != null)
-                    {
-                        calendar = _office365CalendarService.GetEvents(_credentials.GetToken(authScopes).Result,
-                                        timeline.Name + timeline.Guid, fromTime, toTime)
-                                        .Where(activity => Parser.TokenMatchesEvent(tKindclub + "$", activity, 0))
-                                        .Where(activity => activity.Query == tUser + "$" || activity.Query == tPmUser + "$" || activity.Query == tPmUserRest + "$")
-                                        .ToList();
-                    }
-                    else
-                    {
-                        _globalAppSettings.ExternalModules.SSO.AutomaticAppLoginEnabled = true;
-                        _ipe.WriteAppSettings(_globalAppSettings);
-                        calendar = new List<Activity>();
-                    }
-                    #endregion
-
-                    #region TempList
-                    var tempList = new[] {
-                        new {
-                            Activity = MakeActivity(),
-                            CalendarId = new List<string>()
-                        },
-                        new {
-                            Activity = MakeActivity(),
-                            CalendarId = new List<string>()
-                        },
-                        new {
-                            Activity = MakeActivity(),
-                            CalendarId = new List<string>()
-                        },
-                    }.ToList();
-                    #endregion
-
-                    #region Splitsen naar meerdere patronen
-                    const string absPattern = "/absence=RBN_ATVER_VERLOF";
-                    const string userPattern = "/user=";
-                    const string matchedPattern = "/matched=True";
-                    #endregion
-
-                    #region Splitsen naar meerdere Users
-
-                    var grpIdPommUser = GetParentGroup(MakeGroup());
-
-                    var tCalendarAM = calendar
-                        .Where(activity => activity.Query == tUser + "$")
-                        .Where(activity => activity.Query != tUser + "$" || Parser.TokenMatchesEvent(tKindclub + "$", activity, 0))
-                        .OrderBy(a => a.EndTime)
-                        .ToList();
-
-                    if (tCalendarAM.Count > 0)
-                    {
-                        var tPatternCalendarAM0 = new[]
-                        {
-                            amPattern,
-                            userPattern + tStaffNumber,
-                            matchedPattern,
-                        };
-
-                        tempList[0].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
-                        tempList[0].Activity.Query = (tUser) + tPatternCalendarAM0.Aggregate("", (s1, s2) => s1 + s2);
-                        tempList[0].Activity.StartTime = tCalendarAM.First().StartTime;
-                        tempList[0].Activity.EndTime = tCalendarAM.Last().EndTime;
-                        tempList[0].Activity.UpdateTime = DateTimeOffset.UtcNow;
-
-                        if (timeline.GetParent() != null)
-                        {
-                            foreach (var parent in timeline.GetParents())
-                            {
-                                tempList[0].Activity.Groups.Add(GetParentGroup(MakeGroup(), parent.Name));
-                            }
+                            tStaffNumber = userGuMail.IndexOf("/", StringComparison.Ordinal) > 0
+                                ? userGuMail[..userGuMail.IndexOf("/", StringComparison.Ordinal)]
+                                : "";
                         }
                         else
                         {
-                            tempList[0].Activity.Groups.Add(GetParentGroup(MakeGroup()));
+                            tStaffNumber = "NOT IMPLEMENTED";
                         }
-
-                        foreach (var activity in tCalendarAM)
+                        var qPmUser = qPm;
+                        if (origKindclubPattern.Length < qPmUser.Length)
                         {
-                            tempList[0].CalendarId.Add(activity.Projects[0].Description);
-                            tempList[0].Activity.BodyText += string.IsNullOrEmpty(activity.BodyText) ? "" : "\n" + activity.BodyText;
-                            var activityBodyText = tempList[0].Activity.BodyText;
-                            if (activityBodyText != null && activityBodyText.Length > 4000)
-                                tempList[0].Activity.BodyText = activityBodyText.Remove(3997);
-                            else
-                                tempList[0].Activity.BodyText = activityBodyText;
-
-                        }
-                    }
-
-                    var tCalendarPM = calendar
-                        .Where(activity => activity.Query == tPmUser + "$")
-                        .Where(activity => activity.Query != tPmUser + "$" || Parser.TokenMatchesEvent(tKindclub + "$", activity, 0))
-                        .OrderBy(a => a.EndTime)
-                        .ToList();
-
-                    if (tCalendarPM.Count > 0)
-                    {
-                        var tPatternCalendarPM0 = new[]
-                        {
-                            pmPattern,
-                            userPattern + tStaffNumber,
-                            matchedPattern,
-                        };
-
-                        tempList[1].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
-                        tempList[1].Activity.Query = (tPmUser) + tPatternCalendarPM0.Aggregate("", (s1, s2) => s1 + s2);
-                        tempList[1].Activity.StartTime = tCalendarPM.First().StartTime;
-                        tempList[1].Activity.EndTime = tCalendarPM.Last().EndTime;
-                        tempList[1].Activity.UpdateTime = DateTimeOffset.UtcNow;
-
-                        if (timeline.GetParent() != null)
-                        {
-                            foreach (var parent in timeline.GetParents())
+                            if (qPmUser[..origKindclubPattern.Length] == origKindclubPattern)
                             {
-                                tempList[1].Activity.Groups.Add(GetParentGroup(MakeGroup(), parent.Name));
+                                qPmUser = qPmUser.Replace(origKindclubPattern, kindclubPattern);
                             }
+                        }
+                        var qPmUserRest = qPmUser[(qPmUser.IndexOf(pmPattern, StringComparison.Ordinal) + pmPattern.Length)..];
+                        if (origKindclubPattern.Length < qPmUserRest.Length)
+                        {
+                            if (qPmUserRest[..origKindclubPattern.Length] == origKindclubPattern)
+                            {
+                                qPmUserRest = qPmUserRest.Replace(origKindclubPattern, kindclubPattern);
+                            }
+                            qPmUser = qPmUser[..(qPmUser.IndexOf(pmPattern, StringComparison.Ordinal) + pmPattern.Length)]
+                                + qPmUserRest;
+                        }
+                        var tPmUserRest = qPmUserRest[..qPmUserRest.IndexOf("$", StringComparison.Ordinal)];
+
+                        var tKindclub = tPmUser[..tPmUser.IndexOf("/kindclub=", StringComparison.Ordinal)];
+
+                        #region De kalender ophalen
+                        List<Activity> calendar;
+                        var authScopes = Office365Authentication.Instance.GetMSGraphAuthenticationScopes();
+                        if (_credentials.Email != null)
+                        {
+                            calendar = _office365CalendarService.GetEvents(_credentials.GetToken(authScopes).Result,
+                                            timeline.Name + timeline.Guid, fromTime, toTime)
+                                            .Where(activity => Parser.TokenMatchesEvent(tKindclub + "$", activity, 0))
+                                            .Where(activity => activity.Query == tUser + "$" || activity.Query == tPmUser + "$" || activity.Query == tPmUserRest + "$")
+                                            .ToList();
                         }
                         else
                         {
-                            tempList[1].Activity.Groups.Add(GetParentGroup(MakeGroup()));
+                            _globalAppSettings.ExternalModules.SSO.AutomaticAppLoginEnabled = true;
+                            _ipe.WriteAppSettings(_globalAppSettings);
+                            calendar = new List<Activity>();
                         }
+                        #endregion
 
-                        foreach (var activity in tCalendarPM)
+                        #region TempList
+                        var tempList = new[] {
+                            new {
+                                Activity = MakeActivity(),
+                                CalendarId = new List<string>()
+                            },
+                            new {
+                                Activity = MakeActivity(),
+                                CalendarId = new List<string>()
+                            },
+                            new {
+                                Activity = MakeActivity(),
+                                CalendarId = new List<string>()
+                            },
+                        }.ToList();
+                        #endregion
+
+                        #region Splitsen naar meerdere patronen
+                        const string absPattern = "/absence=RBN_ATVER_VERLOF";
+                        const string userPattern = "/user=";
+                        const string matchedPattern = "/matched=True";
+                        #endregion
+
+                        #region Splitsen naar meerdere Users
+
+                        var grpIdPommUser = GetParentGroup(MakeGroup());
+
+                        var tCalendarAM = calendar
+                            .Where(activity => activity.Query == tUser + "$")
+                            .Where(activity => activity.Query != tUser + "$" || Parser.TokenMatchesEvent(tKindclub + "$", activity, 0))
+                            .OrderBy(a => a.EndTime)
+                            .ToList();
+
+                        if (tCalendarAM.Count > 0)
                         {
-                            tempList[1].CalendarId.Add(activity.Projects[0].Description);
-                            tempList[1].Activity.BodyText += string.IsNullOrEmpty(activity.BodyText) ? "" : "\n" + activity.BodyText;
-                            var activityBodyText = tempList[1].Activity.BodyText;
-                            if (activityBodyText != null && activityBodyText.Length > 4000)
-                                tempList[1].Activity.BodyText = activityBodyText.Remove(3997);
-                            else
-                                tempList[1].Activity.BodyText = activityBodyText;
-                        }
-                    }
-
-                    var tCalendarPMUserRest = calendar
-                        .Where(activity => activity.Query == tPmUserRest + "$")
-                        .Where(activity => activity.Query != tPmUserRest + "$" || Parser.TokenMatchesEvent(tKindclub + "$", activity, 0))
-                        .OrderBy(a => a.EndTime)
-                        .ToList();
-
-                    if (tCalendarPMUserRest.Count > 0)
-                    {
-                        var tPatternCalendarPM1 = new[]
-                        {
-                            pmPattern,
-                            userPattern + tStaffNumber,
-                            matchedPattern,
-                        };
-
-                        tempList[2].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
-                        tempList[2].Activity.Query = (tPmUserRest) + tPatternCalendarPM1.Aggregate("", (s1, s2) => s1 + s2);
-                        tempList[2].Activity.StartTime = tCalendarPMUserRest.First().StartTime;
-                        tempList[2].Activity.EndTime = tCalendarPMUserRest.Last().EndTime;
-                        tempList[2].Activity.UpdateTime = DateTimeOffset.UtcNow;
-
-                        if (timeline.GetParent() != null)
-                        {
-                            foreach (var parent in timeline.GetParents())
+                            var tPatternCalendarAM0 = new[]
                             {
-                                tempList[2].Activity.Groups.Add(GetParentGroup(MakeGroup(), parent.Name));
-                            }
-                        }
-                        else
-                        {
-                            tempList[2].Activity.Groups.Add(GetParentGroup(MakeGroup()));
-                        }
+                                amPattern,
+                                userPattern + tStaffNumber,
+                                matchedPattern,
+                            };
 
-                        foreach (var activity in tCalendarPMUserRest)
-                        {
-                            tempList[2].CalendarId.Add(activity.Projects[0].Description);
-                            tempList[2].Activity.BodyText += string.IsNullOrEmpty(activity.BodyText) ? "" : "\n" + activity.BodyText;
-                            var activityBodyText = tempList[2].Activity.BodyText;
-                            if (activityBodyText != null && activityBodyText.Length > 4000)
-                                tempList[2].Activity.BodyText = activityBodyText.Remove(3997);
-                            else
-                                tempList[2].Activity.BodyText = activityBodyText;
-                        }
-                    }
-                    #endregion
+                            tempList[0].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
+                            tempList[0].Activity.Query = (tUser) + tPatternCalendarAM0.Aggregate("", (s1, s2) => s1 + s2);
+                            tempList[0].Activity.StartTime = tCalendarAM.First().StartTime;
+                            tempList[0].Activity.EndTime = tCalendarAM.Last().EndTime;
+                            tempList[0].Activity.UpdateTime = DateTimeOffset.UtcNow;
 
-                    #region Toevoegen Verlof op Kalenderstatus
-                    var activityVerlofType = tempList
-                        .RemoveAll(x => !x.CalendarId.Contains(absPattern));
-
-                    if (activityVerlofType != null && tCalendarAM.Count > 0)
-                    {
-                        var a = MakeActivity();
-                        a.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
-                        a.Query = tPmUserRest.IndexOf("absence=RBN_ATVER_ATV_VERZ", StringComparison.Ordinal) > 0
-                        ? (tPmUserRest) : (tPmUser);
-                        a.StartTime = tCalendarAM.First().StartTime;
-                        a.EndTime = tCalendarAM.Last().EndTime;
-                        a.UpdateTime = DateTimeOffset.UtcNow;
-
-                        if (timeline.GetParent() != null)
-                        {
-                            foreach (var parent in timeline.GetParents())
+                            if (timeline.GetParent() != null)
                             {
-                                a.Groups.Add(GetParentGroup(MakeGroup(), parent.Name));
-                            }
-                        }
-                        else
-                        {
-                            a.Groups.Add(GetParentGroup(MakeGroup()));
-                        }
-                        foreach (var activity in tempList)
-                        {
-                            a.BodyText += string.IsNullOrEmpty(activity.Activity.BodyText) ? "" : activity.Activity.BodyText;
-                            var activityBodyText = a.BodyText;
-                            if (activityBodyText != null && activityBodyText.Length > 4000)
-                                a.BodyText = activityBodyText.Remove(3997);
-                            else
-                                a.BodyText = activityBodyText;
-                        }
-                        tempList.Add(new
-                        {
-                            Activity = a,
-                            CalendarId = new List<string>()
+                                foreach (var parent in timeline.GetParents())
                                 {
-                                    absPattern,
+                                    tempList[0].Activity.Groups.Add(GetParentGroup(MakeGroup(), parent.Name));
                                 }
-                        });
-                    }
-                    #endregion
-                    #region Activity List
-                    var activities = timeline.Query.Equals("null") ?
-                        tempList
-                            .Select(x => x.Activity).ToArray()
-                        : tempList
-                            .Where(activity => Parser.TokenMatchesEvent(query + "$", activity.Activity, 0))
-                            .Select(x => x.Activity).ToArray();
-                    #endregion
-                    #region DayViewLoadResult
-                    for (var i = 0; i < activities.Length; ++i)
-                    {
-                        if (((Activity)activities[i]).BodyText?.Length >= 3000)
-                            ((Activity)activities[i]).BodyText = ((Activity)activities[i]).BodyText?[..2999];
-                        else
+                            }
+                            else
+                            {
+                                tempList[0].Activity.Groups.Add(GetParentGroup(MakeGroup()));
+                            }
+
+                            foreach (var activity in tCalendarAM)
+                            {
+                                tempList[0].CalendarId.Add(activity.Projects[0].Description);
+                                tempList[0].Activity.BodyText += string.IsNullOrEmpty(activity.BodyText) ? "" : "\n" + activity.BodyText;
+                                var activityBodyText = tempList[0].Activity.BodyText;
+                                if (activityBodyText != null && activityBodyText.Length > 4000)
+                                    tempList[0].Activity.BodyText = activityBodyText.Remove(3997);
+                                else
+                                    tempList[0].Activity.BodyText = activityBodyText;
+
+                            }
+                        }
+
+                        var tCalendarPM = calendar
+                            .Where(activity => activity.Query == tPmUser + "$")
+                            .Where(activity => activity.Query != tPmUser + "$" || Parser.TokenMatchesEvent(tKindclub + "$", activity, 0))
+                            .OrderBy(a => a.EndTime)
+                            .ToList();
+
+                        if (tCalendarPM.Count > 0)
+                        {
+                            var tPatternCalendarPM0 = new[]
+                            {
+                                pmPattern,
+                                userPattern + tStaffNumber,
+                                matchedPattern,
+                            };
+
+                            tempList[1].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
+                            tempList[1].Activity.Query = (tPmUser) + tPatternCalendarPM0.Aggregate("", (s1, s2) => s1 + s2);
+                            tempList[1].Activity.StartTime = tCalendarPM.First().StartTime;
+                            tempList[1].Activity.EndTime = tCalendarPM.Last().EndTime;
+                            tempList[1].Activity.UpdateTime = DateTimeOffset.UtcNow;
+
+                            if (timeline.GetParent() != null)
+                            {
+                                foreach (var parent in timeline.GetParents())
+                                {
+                                    tempList[1].Activity.Groups.Add(GetParentGroup(MakeGroup(), parent.Name));
+                                }
+                            }
+                            else
+                            {
+                                tempList[1].Activity.Groups.Add(GetParentGroup(MakeGroup()));
+                            }
+
+                            foreach (var activity in tCalendarPM)
+                            {
+                                tempList[1].CalendarId.Add(activity.Projects[0].Description);
+                                tempList[1].Activity.BodyText += string.IsNullOrEmpty(activity.BodyText) ? "" : "\n" + activity.BodyText;
+                                var activityBodyText = tempList[1].Activity.BodyText;
+                                if (activityBodyText != null && activityBodyText.Length > 4000)
+                                    tempList[1].Activity.BodyText = activityBodyText.Remove(3997);
+                                else
+                                    tempList[1].Activity.BodyText = activityBodyText;
+                            }
+                        }
+
+                        var tCalendarPMUserRest = calendar
+                            .Where(activity => activity.Query == tPmUserRest + "$")
+                            .Where(activity => activity.Query != tPmUserRest + "$" || Parser.TokenMatchesEvent(tKindclub + "$", activity, 0))
+                            .OrderBy(a => a.EndTime)
+                            .ToList();
+
+                        if (tCalendarPMUserRest.Count > 0)
+                        {
+                            var tPatternCalendarPM1 = new[]
+                            {
+                                pmPattern,
+                                userPattern + tStaffNumber,
+                                matchedPattern,
+                            };
+
+                            tempList[2].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
+                            tempList[2].Activity.Query = (tPmUserRest) + tPatternCalendarPM1.Aggregate("", (s1, s2) => s1 + s2);
+                            tempList[2].Activity.StartTime = tCalendarPMUserRest.First().StartTime;
+                            tempList[2].Activity.EndTime = tCalendarPMUserRest.Last().EndTime;
+                            tempList[2].Activity.UpdateTime = DateTimeOffset.UtcNow;
+
+                            if (timeline.GetParent() != null)
+                            {
+                                foreach (var parent in timeline.GetParents())
+                                {
+                                    tempList[2].Activity.Groups.Add(GetParentGroup(MakeGroup(), parent.Name));
+                                }
+                            }
+                            else
+                            {
+                                tempList[2].Activity.Groups.Add(GetParentGroup(MakeGroup()));
+                            }
+
+                            foreach (var activity in tCalendarPMUserRest)
+                            {
+                                tempList[2].CalendarId.Add(activity.Projects[0].Description);
+                                tempList[2].Activity.BodyText += string.IsNullOrEmpty(activity.BodyText) ? "" : "\n" + activity.BodyText;
+                                var activityBodyText = tempList[2].Activity.BodyText;
+                                if (activityBodyText != null && activityBodyText.Length > 4000)
+                                    tempList[2].Activity.BodyText = activityBodyText.Remove(3997);
+                                else
+                                    tempList[2].Activity.BodyText = activityBodyText;
+                            }
+                        }
+                        #endregion
+
+                        #region Toevoegen Verlof op Kalenderstatus
+                        tempList.RemoveAll(x => x.CalendarId.Count == 0);
+                        var activityVerlofType = tempList
+                            .Find(x => x.CalendarId.Contains(absPattern));
+
+                        if (activityVerlofType != null && tCalendarAM.Count > 0)
+                        {
+                            var a = MakeActivity();
+                            a.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
+                            a.Query = tPmUserRest.IndexOf("absence=RBN_ATVER_ATV_VERZ", StringComparison.Ordinal) > 0
+                            ? (tPmUserRest) : (tPmUser);
+                            a.StartTime = tCalendarAM.First().StartTime;
+                            a.EndTime = tCalendarAM.Last().EndTime;
+                            a.UpdateTime = DateTimeOffset.UtcNow;
+
+                            if (timeline.GetParent() != null)
+                            {
+                                foreach (var parent in timeline.GetParents())
+                                {
+                                    a.Groups.Add(GetParentGroup(MakeGroup(), parent.Name));
+                                }
+                            }
+                            else
+                            {
+                                a.Groups.Add(GetParentGroup(MakeGroup()));
+                            }
+                            foreach (var activity in tempList)
+                            {
+                                a.BodyText += string.IsNullOrEmpty(activity.Activity.BodyText) ? "" : activity.Activity.BodyText;
+                                var activityBodyText = a.BodyText;
+                                if (activityBodyText != null && activityBodyText.Length > 4000)
+                                    a.BodyText = activityBodyText.Remove(3997);
+                                else
+                                    a.BodyText = activityBodyText;
+                            }
+                            tempList.Add(new
+                            {
+                                Activity = a,
+                                CalendarId = new List<string>()
+                                    {
+                                        absPattern,
+                                    }
+                            });
+                        }
+                        #endregion
+                        #region Activity List
+                        var activities = timeline.Query.Equals("null") ?
+                            tempList
+                                .Select(x => x.Activity).ToArray()
+                            : tempList
+                                .Where(activity => Parser.TokenMatchesEvent(query + "$", activity.Activity, 0))
+                                .Select(x => x.Activity).ToArray();
+                        #endregion
+                        #region DayViewLoadResult
+                        for (var i = 0; i < activities.Length; ++i)
+                        {
+                            if (((Activity)activities[i]).BodyText?.Length >= 3000)
+                                ((Activity)activities[i]).BodyText = ((Activity)activities[i]).BodyText?[..2999];
                             activities[i].Guid = Guid.NewGuid().ToString();
+                        }
+
+                        result.Add(timeline, 
+                            new DayViewLoadResult(activities, new Folder[0], null));
+                        #endregion
                     }
 
-                    result.Add(timeline, 
-                        new DayViewLoadResult(activities, new Folder[0], null));
-                    #endregion
+                    onLoadComplete(result, null);
                 }
-
-                onLoadComplete(result, null);
+                catch (Exception e)
+                {
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
+                }
             });
         }
 

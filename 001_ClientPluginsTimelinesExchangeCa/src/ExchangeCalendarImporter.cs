@@ -132,6 +132,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         continue;
                     }
                 }
+                else if (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to)
+                {
+                    continue;
+                }
 
                 var activity = getNewActivity();
                 activity.SourceId = calendarItem.ItemId.Id;

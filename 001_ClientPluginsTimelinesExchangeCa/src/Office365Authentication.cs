@@ -108,6 +108,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             catch (Exception e)
             {
                 ApplicationLog.WriteError(e);
+                throw;
             }
         }
     }

@@ -312,7 +312,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 				timeline.SerializedTokenCache = credentials.SerializedTokenCache.Select( _ => ( int )_ ).ToArray();
 			}
 			timeline.SourceAddress = "";
-			var calendars = CalendarList.Where( _ => _.IsChecked ).ToArray();
+			var calendars = CalendarList?.Where( _ => _.IsChecked ).ToArray() ?? new Office365CalendarViewModelItem[0];
 			if (!calendars.Any())
 			{
 				ViewHelper.ShowMessage( Application.Current.MainWindow, Translation.Current[ "NoCalendarsSelected" ],
@@ -356,10 +356,11 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
 	protected override void OnCancel()
 	{
-		if (cancellationTokenSource != null)
+		var source = Interlocked.Exchange( ref cancellationTokenSource, null );
+		if (source != null)
 		{
-			cancellationTokenSource.Cancel();
-			cancellationTokenSource.Dispose();
+			source.Cancel();
+			source.Dispose();
 			base.OnCloseRequested( MessageButtons.Cancel );
 		}
 	}
