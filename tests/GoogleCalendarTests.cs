@@ -1,6 +1,8 @@
+using System.Reflection;
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -94,6 +96,65 @@ public class GoogleCalendarTests
 
         Assert.Equal(key, credential.UserId);
         Assert.Equal("r", credential.Token.RefreshToken);
+    }
+
+    private static AddGoogleCalendarTimelineViewModel Wizard(Timeline edited = null)
+    {
+        var wizard = (AddGoogleCalendarTimelineViewModel)Parts.Host.Registry.AddTimelineViewModelFactories[Type]();
+        wizard.State = new TimelineEditorWizardState { EditedTimeline = edited };
+        return wizard;
+    }
+
+    private static bool TryApply(AddGoogleCalendarTimelineViewModel wizard) =>
+        (bool)typeof(AddGoogleCalendarTimelineViewModel).GetMethod("TryApply", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wizard, null);
+
+    private static string Authorize(AddGoogleCalendarTimelineViewModel wizard) => Parts.Log(() =>
+    {
+        wizard.ConnectionStatusVisible = false;
+        wizard.AuthorizeCommand.Execute(null);
+        Assert.True(SpinWait.SpinUntil(() => wizard.ConnectionStatusVisible, TimeSpan.FromSeconds(20)));
+    });
+
+    [Fact]
+    public void WizardSignsInAgainAfterAFailedSignInAndCreatesTheRegisteredTimeline()
+    {
+        var wizard = Wizard();
+        var key = (string)typeof(AddGoogleCalendarTimelineViewModel).GetField("TimelineKey", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
+        File.WriteAllText(Path.Combine(ContentDir, typeof(TokenResponse).FullName + "-" + key), "not a token");
+
+        Assert.Single(Authorize(wizard).Split("JsonReaderException").Skip(1));
+        Assert.False(wizard.ConnectionSuccessful);
+
+        new FileDataStore(ContentDir, true).StoreAsync(key, new TokenResponse { AccessToken = "a", RefreshToken = "r", IssuedUtc = DateTime.UtcNow }).Wait();
+        var noCalendars = Path.Combine(Parts.TempDir(), "calendar.json");
+        File.WriteAllText(noCalendars, "{\"calendarList\":{\"items\":[]}}");
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_DATA", noCalendars);
+        Authorize(wizard);
+        Assert.True(wizard.ConnectionSuccessful);
+        Assert.Empty(wizard.CalendarList);
+
+        wizard.CalendarList = new[] { new GoogleCalendarListItem { Id = "work@example.com", IsChecked = true } };
+        Assert.True(TryApply(wizard));
+        var timeline = Assert.IsType<GoogleCalendarTimeline>(Assert.Single(wizard.State.AddedTimelines));
+        Assert.Same(Parts.Host.Registry.TimelineTypes[Type], timeline.TimelineType);
+        Assert.Equal((GoogleCalendarPlugin.SourceTypeName, key), (timeline.SourceTypeName, timeline.TimelineKey));
+        Assert.Equal(new[] { "work@example.com" }, timeline.CalendarsToShow);
+    }
+
+    [Fact]
+    public void WizardEditingWhileTheCalendarIsUnreachableShowsTheErrorAndAsksForACalendar()
+    {
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_DATA", null);
+        var wizard = Wizard(Timeline("work@example.com"));
+
+        Parts.Log(() =>
+        {
+            wizard.OnViewLoaded(false);
+            Assert.True(SpinWait.SpinUntil(() => wizard.Error != null, TimeSpan.FromSeconds(20)));
+            Assert.IsType<InvalidOperationException>(wizard.Error);
+            Assert.False(TryApply(wizard));
+        });
+        Assert.IsType<ArgumentException>(wizard.Error);
     }
 
     [Fact]

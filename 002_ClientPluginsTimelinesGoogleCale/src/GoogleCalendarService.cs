@@ -70,7 +70,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             if(CalendarColors == null)
                 await SetGoogleColors(timelineKey);
             
-            var calendarService = await GetCalendarService(timelineKey).ConfigureAwait(false);
+            using var calendarService = await GetCalendarService(timelineKey).ConfigureAwait(false);
 
             return await GoogleApiService.GetCalendarEventsAsync(
                 calendarService, from, to, calendarIds, CalendarColors
@@ -79,7 +79,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var calendarService = await GetCalendarService(timelineKey).ConfigureAwait(false);
+            using var calendarService = await GetCalendarService(timelineKey).ConfigureAwait(false);
 
             var result = await GoogleApiService.GetCalendarListAsync(
                 calendarService
@@ -90,7 +90,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task SetGoogleColors(string timelineKey)
         {
-            var calendarService = await GetCalendarService(timelineKey).ConfigureAwait(false);
+            using var calendarService = await GetCalendarService(timelineKey).ConfigureAwait(false);
 
             CalendarColors = await GoogleApiService.GetColorsAsync(calendarService); 
         }

@@ -141,13 +141,21 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ?
                     Translation.Current["Wizard_AddGoogle_CalendarTimeline"] : State.EditedTimeline.DisplayName;
 
-                await LoadCalendarList();
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception exception)
+                {
+                    Error = exception;
+                }
             }
             AuthorizeCommand.CanExecute = isNewTimeline;
         }
 
         private async void Authorize()
         {
+            Error = null;
             ShowCancelButton = true;
             IsRefreshing = true;
             try
@@ -173,7 +181,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             try
             {
-                await LoadCalendarList();
+                if (credential != null)
+                    await LoadCalendarList();
             }
             catch (Exception exception)
             {
@@ -229,7 +238,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Wizard_AddGoogle_DefaultTimelineTitle"];
             timeline.UpdateInterval = TimeSpan.FromMinutes(10);
 
-            var calendarsToShow = CalendarList.Where(it => it.IsChecked).ToArray();
+            var calendarsToShow = CalendarList?.Where(it => it.IsChecked).ToArray() ?? new GoogleCalendarListItem[0];
             if (!calendarsToShow.Any())
             {
                 Error = new ArgumentException(Translation.Current["Wizard_AddGoogle_NoCalendarsSelectedError"]);
