@@ -82,7 +82,7 @@ public class CustomTitleTests
     [Fact]
     public void DocumentFromTheRulesReloadedOnEdit()
     {
-        UseRules("# comment\nnotepad\t^(.+) - Notepad$\t\t\t^(.+)\\.txt - Notepad$\ncalc\t^Calc: (.+)$\nword\t^(.+) - Word$\t\t\t^(.+) - Word$\t\t$1 (doc)\t[$1]\n");
+        UseRules("# comment\nnotepad\t^(.+) - Notepad$\t\t\t^(.+)\\.txt - Notepad$\ncalc\t^Calc: (.+)$\nword\t^(.+) - Word$\t\t\t^(.+) - Word$\t[$1]\t$1 (doc)\n");
 
         var notepad = Document("Notepad", 11, "a.txt - Notepad");
         Assert.Equal(("a.txt", "a"), (notepad.DocumentGroupName, notepad.DocumentName));
