@@ -305,6 +305,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     }
 
                     //Release COM references to objects here
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(outlookCalendarItems);
                     Marshal.ReleaseComObject(outlookFolder);
                 }
