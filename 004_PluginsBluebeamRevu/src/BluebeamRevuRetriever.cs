@@ -110,7 +110,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
             fileInfo.LastWriteTimeUtc != lastProcessedTimeStamp.GetValueOrDefault(version))
         {
             bluebeamPdfPaths[version] = ReadCacheFile(fileInfo)
-                .Select(file => new { key = Path.GetFileNameWithoutExtension(file.FileName), value = file })
+                ?.Select(file => new { key = Path.GetFileNameWithoutExtension(file.FileName), value = file })
                 .GroupBy(x => x.key)
                 .Select(g => g.OrderByDescending(x => x.value.LastWriteTimeUtc).First())
                 .ToDictionary(x => x.key, x => x.value);
@@ -119,7 +119,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         }
     }
 
-    private DocumentRecord[] ReadCacheFile(FileInfo fileInfo)
+    private DocumentRecord[]? ReadCacheFile(FileInfo fileInfo)
     {
         try
         {
@@ -130,7 +130,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         catch (Exception e)
         {
             ApplicationLog.WriteError($"Retrieving Bluebeam Pdf Document '{fileInfo.FullName}' failed with exception", e);
-            return new DocumentRecord[0];
+            return null;
         }
     }
 
