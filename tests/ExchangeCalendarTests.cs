@@ -18,7 +18,7 @@ public class ExchangeCalendarTests
 {
     private const string Type = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
     private const string Query = "U/ampm=AM/kindclub=K/ampm=PMR|.*$";
-    private static readonly string DataDir = Path.Combine(AppContext.BaseDirectory, "../../../Data/001");
+    private static readonly string DataDir = Path.Combine(AppContext.BaseDirectory, "../../../Data/ExchangeCalendar");
     private static readonly GraphCalendarServer Graph = new GraphCalendarServer(0, Path.Combine(DataDir, "graph.json")).Start();
 
     static ExchangeCalendarTests() => Environment.SetEnvironmentVariable("GRAPH_BASE_URL", Graph.BaseUrl);

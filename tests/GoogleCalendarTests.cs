@@ -20,7 +20,7 @@ public class GoogleCalendarTests
 
     public GoogleCalendarTests()
     {
-        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_DATA", Path.Combine(AppContext.BaseDirectory, "Data", "002", "calendar.json"));
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_DATA", Path.Combine(AppContext.BaseDirectory, "Data", "GoogleCalendar", "calendar.json"));
     }
 
     private static Timeline Timeline(params string[] calendars)
