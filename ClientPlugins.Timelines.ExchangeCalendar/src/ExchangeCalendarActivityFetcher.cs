@@ -129,7 +129,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             
             #region Splitsen naar meerdere Users
 
-            var grpIdPommUser = GetParentGroup(MakeGroup());
+            var userGroup = GetParentGroup(MakeGroup());
 
             var tCalendarAM = calendar
                 .Where(activity => activity.Query == tUser + "$")
@@ -146,7 +146,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     matchedPattern,
                 };
 
-                tempList[0].Activity.Name = timeline.FullName + (grpIdPommUser != null ? ("/" + grpIdPommUser.Name) : "");
+                tempList[0].Activity.Name = timeline.FullName + (userGroup != null ? ("/" + userGroup.Name) : "");
                 tempList[0].Activity.Query = (tUser) + tPatternCalendarAM0.Aggregate("", (s1, s2) => s1 + s2);
                 tempList[0].Activity.StartTime = tCalendarAM.First().StartTime;
                 tempList[0].Activity.EndTime = tCalendarAM.Last().EndTime;
@@ -190,7 +190,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     matchedPattern,
                 };
 
-                tempList[1].Activity.Name = timeline.FullName + (grpIdPommUser != null ? ("/" + grpIdPommUser.Name) : "");
+                tempList[1].Activity.Name = timeline.FullName + (userGroup != null ? ("/" + userGroup.Name) : "");
                 tempList[1].Activity.Query = (tPmUser) + tPatternCalendarPM0.Aggregate("", (s1, s2) => s1 + s2);
                 tempList[1].Activity.StartTime = tCalendarPM.First().StartTime;
                 tempList[1].Activity.EndTime = tCalendarPM.Last().EndTime;
@@ -235,7 +235,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     matchedPattern,
                 };
 
-                tempList[2].Activity.Name = timeline.FullName + (grpIdPommUser != null ? ("/" + grpIdPommUser.Name) : "");
+                tempList[2].Activity.Name = timeline.FullName + (userGroup != null ? ("/" + userGroup.Name) : "");
                 tempList[2].Activity.Query = (tPmUserRest) + tPatternCalendarPM1.Aggregate("", (s1, s2) => s1 + s2);
                 tempList[2].Activity.StartTime = tCalendarPMUserRest.First().StartTime;
                 tempList[2].Activity.EndTime = tCalendarPMUserRest.Last().EndTime;
@@ -274,7 +274,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             if (activityVerlofType != null && tCalendarAM.Count > 0)
             {
                 var a = MakeActivity();
-                a.Name = timeline.FullName + (grpIdPommUser != null ? ("/" + grpIdPommUser.Name) : "");
+                a.Name = timeline.FullName + (userGroup != null ? ("/" + userGroup.Name) : "");
                 a.Query = tPmUserRest.IndexOf("absence=RBN_ATVER_ATV_VERZ", StringComparison.Ordinal) > 0
                 ? (tPmUserRest) : (tPmUser);
                 a.StartTime = tCalendarAM.First().StartTime;
@@ -326,8 +326,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             foreach (var activity in activityList)
             {
-                if (((Activity)activity).BodyText?.Length >= 3000)
-                    ((Activity)activity).BodyText = ((Activity)activity).BodyText?[..2999];
+                if (activity.BodyText?.Length >= 3000)
+                    activity.BodyText = activity.BodyText?[..2999];
                 activity.Guid = Guid.NewGuid().ToString();
 
                 yield return activity;

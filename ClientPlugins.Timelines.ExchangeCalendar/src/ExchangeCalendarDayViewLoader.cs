@@ -146,7 +146,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                         #region Splitsen naar meerdere Users
 
-                        var grpIdPommUser = GetParentGroup(MakeGroup());
+                        var userGroup = GetParentGroup(MakeGroup());
 
                         var tCalendarAM = calendar
                             .Where(activity => activity.Query == tUser + "$")
@@ -163,7 +163,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                 matchedPattern,
                             };
 
-                            tempList[0].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
+                            tempList[0].Activity.Name = timeline.FullName + (userGroup != null ? "/" + userGroup.Name : "");
                             tempList[0].Activity.Query = (tUser) + tPatternCalendarAM0.Aggregate("", (s1, s2) => s1 + s2);
                             tempList[0].Activity.StartTime = tCalendarAM.First().StartTime;
                             tempList[0].Activity.EndTime = tCalendarAM.Last().EndTime;
@@ -209,7 +209,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                 matchedPattern,
                             };
 
-                            tempList[1].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
+                            tempList[1].Activity.Name = timeline.FullName + (userGroup != null ? "/" + userGroup.Name : "");
                             tempList[1].Activity.Query = (tPmUser) + tPatternCalendarPM0.Aggregate("", (s1, s2) => s1 + s2);
                             tempList[1].Activity.StartTime = tCalendarPM.First().StartTime;
                             tempList[1].Activity.EndTime = tCalendarPM.Last().EndTime;
@@ -254,7 +254,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                 matchedPattern,
                             };
 
-                            tempList[2].Activity.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
+                            tempList[2].Activity.Name = timeline.FullName + (userGroup != null ? "/" + userGroup.Name : "");
                             tempList[2].Activity.Query = (tPmUserRest) + tPatternCalendarPM1.Aggregate("", (s1, s2) => s1 + s2);
                             tempList[2].Activity.StartTime = tCalendarPMUserRest.First().StartTime;
                             tempList[2].Activity.EndTime = tCalendarPMUserRest.Last().EndTime;
@@ -293,7 +293,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         if (activityVerlofType != null && tCalendarAM.Count > 0)
                         {
                             var a = MakeActivity();
-                            a.Name = timeline.FullName + (grpIdPommUser != null ? "/" + grpIdPommUser.Name : "");
+                            a.Name = timeline.FullName + (userGroup != null ? "/" + userGroup.Name : "");
                             a.Query = tPmUserRest.IndexOf("absence=RBN_ATVER_ATV_VERZ", StringComparison.Ordinal) > 0
                             ? (tPmUserRest) : (tPmUser);
                             a.StartTime = tCalendarAM.First().StartTime;
@@ -341,8 +341,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         #region DayViewLoadResult
                         for (var i = 0; i < activities.Length; ++i)
                         {
-                            if (((Activity)activities[i]).BodyText?.Length >= 3000)
-                                ((Activity)activities[i]).BodyText = ((Activity)activities[i]).BodyText?[..2999];
+                            if (activities[i].BodyText?.Length >= 3000)
+                                activities[i].BodyText = activities[i].BodyText?[..2999];
                             activities[i].Guid = Guid.NewGuid().ToString();
                         }
 

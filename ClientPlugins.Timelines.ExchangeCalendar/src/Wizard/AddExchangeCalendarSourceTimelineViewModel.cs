@@ -203,9 +203,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 		if (State.EditedTimeline != null)
 		{
 			Title = string.IsNullOrEmpty( State.EditedTimeline.DisplayName ) ? Translation.Current[ "ExchangeCalendarConfiguration" ] : State.EditedTimeline.DisplayName;
-			TimeSpan time = State.EditedTimeline.UpdateInterval;
-			var timeInSeconds = time.TotalSeconds;
-			UpdateInterval = timeInSeconds.ToString( System.Globalization.CultureInfo.InvariantCulture );
+			UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString( System.Globalization.CultureInfo.InvariantCulture );
 			ExchangeCalendarTimeline timeline = ( ExchangeCalendarTimeline )State.EditedTimeline;
 			if (timeline.AccessToken != null)
 			{
@@ -302,8 +300,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 			timeline.DisplayName = string.IsNullOrEmpty( Title ) ? Translation.Current[ "ExchangeConnectorTimelineName" ] : Title;
 			timeline.UpdateInterval = TimeSpan.FromSeconds( string.IsNullOrEmpty( UpdateInterval ) ? 3600 : int.Parse( UpdateInterval ) );
 			timeline.Color = GetColor();
-			timeline.Properties.TryRemove( "credentials", out var deleteProperty );
-			timeline.Properties.TryRemove( "Credential", out var deleteProperty2 );
+			timeline.Properties.TryRemove( "credentials", out _ );
+			timeline.Properties.TryRemove( "Credential", out _ );
 			timeline.AccessToken = credentials.AccessToken;
 			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601( credentials.ValidUntilUtc );
 			timeline.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
@@ -340,7 +338,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 		}
 	}
 
-	public override Finkit.ManicTime.Client.Views.WizardModel<TimelineEditorWizardState> GetNextPage()
+	public override WizardModel<TimelineEditorWizardState> GetNextPage()
 	{
 		return null;
 	}
