@@ -47,7 +47,7 @@ public class GoogleCalendarImporter
                 {
                     Activity activity = createActivity();
                     activity.SourceId = $"{group.GroupId}-{calendarEvent.Id}";
-                    activity.DisplayName = calendarEvent.Summary + (string.IsNullOrEmpty(calendarEvent.Location) ? $"" : $" @ {calendarEvent.Location}");
+                    activity.DisplayName = calendarEvent.Summary + (string.IsNullOrEmpty(calendarEvent.Location) ? "" : $" @ {calendarEvent.Location}");
                     activity.Group = group;
                     activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(calendarEvent.Description);
                     activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(calendarEvent.Description);

@@ -10,10 +10,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
           CultureInfo cultureInfo)
         {
             ValidationResult validationResult = new ValidationResult(true, null);
-            object obj = value;
-            if (value == null)
-                obj = string.Empty;
-            if (obj.ToString().Length <= 0)
+            if ((value ?? string.Empty).ToString().Length <= 0)
                 validationResult = new ValidationResult(false, "Please select an application");
             return validationResult;
         }
