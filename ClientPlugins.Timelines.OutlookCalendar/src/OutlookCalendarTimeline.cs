@@ -29,14 +29,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
 				if (useCategories != null)
 				{
-					var result = useCategories.Value;
-					return result;
+					return useCategories.Value;
 				}
 				else
 				{
-					var useCategories2 = true;
-					UseCategories = useCategories2;
-					return useCategories2;
+					UseCategories = true;
+					return true;
 				}
 			}
 			set { Properties[ResourceStrings.GetString(27810)] = value; }

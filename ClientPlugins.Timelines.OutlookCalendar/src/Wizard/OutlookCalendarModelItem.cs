@@ -17,15 +17,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 			}
 		}
 
-		private OutlookCalendarFolder _outlookCalendar;
+		private OutlookCalendarFolder _outlookCalendarFolder;
 
 		public OutlookCalendarFolder OutlookCalendarFolder
 		{
-			get => _outlookCalendar;
+			get => _outlookCalendarFolder;
 			set
 			{
-				if (_outlookCalendar == value) return;
-				_outlookCalendar = value;
+				if (_outlookCalendarFolder == value) return;
+				_outlookCalendarFolder = value;
 				OnPropertyChanged(nameof(OutlookCalendarFolder));
 			}
 		}
