@@ -98,15 +98,14 @@ namespace Plugins.Socket
 
         private static string ParseFromUrl(string document, string documentType)
         {
-            switch (documentType == "website" ? 0 : 1)
+            if (documentType == "website")
             {
-                case 0:
-                    Uri url = Url.TryParse(document);
-                    if (url == null) { return null; }
-                    return url.ToString();
-                default:
-                    return document;
+                Uri url = Url.TryParse(document);
+                if (url == null) { return null; }
+                return url.ToString();
             }
+
+            return document;
         }
         private static string ParseFromHost(string url, string documentType)
         {

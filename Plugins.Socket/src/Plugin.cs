@@ -40,13 +40,7 @@ namespace Plugins.Socket
             var isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
             if (isPrivate != null)
             {
-                switch (isPrivate == true ? 0 : 1)
-                {
-                    case 0:
-                        return ApplicationStatus.Private;
-                    default:
-                        return ApplicationStatus.Public;
-                }
+                return isPrivate == true ? ApplicationStatus.Private : ApplicationStatus.Public;
             }
 
             return null;
